@@ -1,0 +1,229 @@
+using System;
+
+namespace LanlaVan
+{
+    /// <summary>
+    /// Exception carrying the raw 32-bit result code. The message is either supplied by the caller
+    /// or built by parseErrCode.
+    /// </summary>
+    public class LanlaVanException : Exception
+    {
+        /// <summary>
+        /// Builds "&lt;severity&gt; in &lt;facility&gt;: &lt;text&gt;. Full error code 0x...". For
+        /// example, 0xE0022001 gives "Error in LanlaVan: Illegal parameter number. Full error code
+        /// 0xE0022001". Severity is only two bits wide, so the four named cases cover every value
+        /// the mask can produce.
+        /// </summary>
+        public static string parseErrCode(uint errCode)
+        {
+            string errString = "";
+            switch (Result.GetSeverity(errCode))
+            {
+                case Result.Severity.Success:
+                    errString += "Success";
+                    break;
+
+                case Result.Severity.Information:
+                    errString += "Information";
+                    break;
+
+                case Result.Severity.Warning:
+                    errString += "Warning";
+                    break;
+
+                case Result.Severity.Error:
+                    errString += "Error";
+                    break;
+
+                default:
+                    errString += string.Format("Problem of unknown severity 0x{0:X}", Result.GetSeverity(errCode));
+                    break;
+            }
+            errString += " in ";
+            // The facility is compared with its bits still in place (Generic is 0x00000, LanlaVan is
+            // 0x20000), not shifted down, which is how the Result.Facility values are defined.
+            switch (Result.GetFacility(errCode))
+            {
+                case Result.Facility.Generic:
+                    errString += "generic";
+                    break;
+
+                case Result.Facility.ErrorHandling:
+                    errString += "error handling";
+                    break;
+
+                case Result.Facility.LanlaVan:
+                    errString += "LanlaVan";
+                    break;
+
+                case Result.Facility.Lom:
+                    errString += "LOM";
+                    break;
+
+                default:
+                    errString += string.Format("unknown facility 0x{0:X}", Result.GetFacility(errCode));
+                    break;
+            }
+            errString += ": ";
+
+            // Carry severity flags through to re-form original error code.
+            uint code = (uint)(Result.Bits.Code | Result.Bits.Facility | Result.Bits.Custom) & errCode;
+            // Every Generic and LanlaVan constant is built on Mask.Error, so if any of the severity
+            // or custom bits are set, all three are forced on before the lookup. For example,
+            // 0x80022001 becomes 0xE0022001 and matches LanlaVan.InvalidParamNumber. With none of
+            // those bits set, the code keeps only facility and code bits, so 0 matches Success.OK.
+            if ((errCode & (uint)Result.Mask.Error) != 0)
+                code |= (uint)Result.Mask.Error;
+
+            // Carry custom flag through to re-form original error code.
+            else if ((errCode & (uint)Result.Bits.Custom) != 0)
+                code |= (uint)Result.Bits.Custom;
+
+            // Matches against the full reconstructed value, so the same low code under a different
+            // facility falls through to the default text.
+            switch (code)
+            {
+                case (uint)Result.Success.OK:
+                    errString += "The requested operation has terminated successfully";
+                    break;
+                case (uint)Result.Success.Pending:
+                    errString += "The requested operation has been queued for later/asynchronous execution";
+                    break;
+
+                case (uint)Result.Generic.Unknown:
+                    errString += "Unknown or unspecified error";
+                    break;
+                case (uint)Result.Generic.BadParameter:
+                    errString += "Invalid argument was passed to a function";
+                    break;
+                case (uint)Result.Generic.NotImplemented:
+                    errString += "The requested functionality is not implemented";
+                    break;
+                case (uint)Result.Generic.NoMemory:
+                    errString += "There is not enough memory available to carry out the requested operation";
+                    break;
+                case (uint)Result.Generic.Overflow:
+                    errString += "The data does not fit into the available/given buffer";
+                    break;
+                case (uint)Result.Generic.OSAPIError:
+                    errString += "An OS function returned an error";
+                    break;
+                case (uint)Result.Generic.NotSupported:
+                    errString += "The requested functionality is not supported";
+                    break;
+                case (uint)Result.Generic.AlreadyOpen:
+                    errString += "The object is already open";
+                    break;
+                case (uint)Result.Generic.Closed:
+                    errString += "The object is already closed";
+                    break;
+                case (uint)Result.Generic.Busy:
+                    errString += "Busy - The operation cannot be executed";
+                    break;
+                case (uint)Result.Generic.NoMoreItems:
+                    errString += "There are no more items of the requested type available";
+                    break;
+                case (uint)Result.Generic.Timeout:
+                    errString += "Timeout occurred";
+                    break;
+                case (uint)Result.Generic.InvalidState:
+                    errString += "The accessed object is in an invalid state";
+                    break;
+                case (uint)Result.Generic.NotFound:
+                    errString += "The requested object was not found";
+                    break;
+                case (uint)Result.Generic.Abort:
+                    errString += "The operation has aborted";
+                    break;
+                case (uint)Result.Generic.DuplicateItem:
+                    errString += "The given object already exists";
+                    break;
+                case (uint)Result.Generic.ItemInUse:
+                    errString += "The object is currently in use";
+                    break;
+                case (uint)Result.Generic.Cancelled:
+                    errString += "The operation has been cancelled by user";
+                    break;
+
+                case (uint)Result.LanlaVan.Unknown:
+                    errString += "Unknown or unspecified communication error";
+                    break;
+                case (uint)Result.LanlaVan.InvalidParamNumber:
+                    errString += "Illegal parameter number";
+                    break;
+                case (uint)Result.LanlaVan.ParamCannotBeChanged:
+                    errString += "Parameter cannot be changed";
+                    break;
+                case (uint)Result.LanlaVan.OutOfBounds:
+                    errString += "Upper or lower limit exceeded";
+                    break;
+                case (uint)Result.LanlaVan.ParamIndexCorrupted:
+                    errString += "Parameter index corrupted";
+                    break;
+                case (uint)Result.LanlaVan.ParamNotAnArray:
+                    errString += "The parameter is not an array parameter";
+                    break;
+                case (uint)Result.LanlaVan.WrongDataType:
+                    errString += "Wrong parameter type was specified";
+                    break;
+                case (uint)Result.LanlaVan.DescriptionElementNotAvailable:
+                    errString += "Description element not available";
+                    break;
+                case (uint)Result.LanlaVan.TextNotAvailable:
+                    errString += "Text is not available";
+                    break;
+                case (uint)Result.LanlaVan.NotWhileRunning:
+                    errString += "Action not allowed when the motor is running";
+                    break;
+                case (uint)Result.LanlaVan.FileDoesNotExist:
+                    errString += "The requested file does not exist on the drive";
+                    break;
+                case (uint)Result.LanlaVan.HiddenParameter:
+                    errString += "The parameter is hidden";
+                    break;
+                case (uint)Result.LanlaVan.InvalidTelegram:
+                    errString += "Illegal telegram received";
+                    break;
+                case (uint)Result.LanlaVan.InvalidResponseData:
+                    errString += "Valid telegram containing invalid data was received";
+                    break;
+
+                // Prints the reconstructed value here; the untouched input is appended after it.
+                default:
+                    errString += string.Format("Unrecognized error code 0x{0:X}", code);
+                    break;
+            }
+            errString += ". ";
+            errString += string.Format("Full error code 0x{0:X}", errCode);
+
+            return errString;
+        }
+
+        /// <summary>
+        /// The raw code as passed in, not the value reconstructed for the message.
+        /// </summary>
+        public uint ErrCode
+        {
+            get
+            {
+                return m_errCode;
+            }
+        }
+
+        public LanlaVanException(uint errCode, string message) : base(message)
+        {
+            m_errCode = errCode;
+        }
+
+        /// <summary>
+        /// Use this when there is no better context text; the message is derived entirely from the
+        /// code.
+        /// </summary>
+        public LanlaVanException(uint errCode) :
+            this(errCode, parseErrCode(errCode))
+        {
+        }
+
+        private uint m_errCode;
+    }
+}
