@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
+using RENLAVO;
 
 
 namespace LanlaVan
@@ -94,7 +95,7 @@ namespace LanlaVan
         [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanNodeReadParamAsync(IntPtr hNode, RequestPriority priority, ref IntPtr hParam, uint paramCount, out IntPtr hRequest, IntPtr requestContext);
         [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanNodeReadParamInfoAsync(IntPtr hNode, RequestPriority priority, uint paramNumber, uint paramIndex, ParamInfoAttributeMask paramInfoRequestMask, out IntPtr hRequest, IntPtr requestContext);
         [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanNodeReadParamInfoAsync2(IntPtr hNode, RequestPriority priority, uint paramNumber, uint paramIndex, ParamInfoAttributeMask paramInfoRequestMask, out IntPtr phParamInfo, out IntPtr hRequest, IntPtr requestContext);
-        [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanNodeReadParamInfoWait(IntPtr hNode, RequestPriority priority, ParamInfoAttributeMask paramInfoRequestMask, out uint paramInfoResponseMask, out IntPtr hParamInfo, uint timeoutMs);
+        [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanNodeReadParamInfoWait(IntPtr hNode, RequestPriority priority, uint paramNumber, uint paramIndex, ParamInfoAttributeMask paramInfoRequestMask, out uint paramInfoResponseMask, out IntPtr hParamInfo, uint timeoutMs);
         /// <summary>
         /// Same contiguous-handle rule as the read call: paramCount handles starting at the
         /// referenced one.
@@ -704,11 +705,7 @@ namespace LanlaVan
             public class Passthrough
             {
                 public IntPtr hNode;
-                /// <summary>
-                /// SizeParamIndex points at the size field that gives the buffer length.
-                /// </summary>
-                [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 2)]
-                public byte[] pRxTxBuffer;
+                public IntPtr pRxTxBuffer;
                 public uint size;
                 public IntPtr pNumBytes;
             };

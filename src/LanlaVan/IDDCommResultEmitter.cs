@@ -21,3 +21,22 @@ namespace LanlaVan
         void OnLanlaVanSuccess();
     }
 }
+
+namespace LanlaVan
+{
+    /// <summary>
+    /// Carries the result code and the message that the IDDCommResultEmitter On... methods take.
+    /// </summary>
+    public class LanlaVanResultEventArgs : EventArgs
+    {
+        public LanlaVanResultEventArgs(uint resultCode, string message)
+        {
+            ResultCode = resultCode;
+            Message = message;
+        }
+
+        public uint ResultCode { get; }
+
+        public string Message { get; }
+    }
+}

@@ -68,11 +68,12 @@ namespace LanlaVan
 
             // Carry severity flags through to re-form original error code.
             uint code = (uint)(Result.Bits.Code | Result.Bits.Facility | Result.Bits.Custom) & errCode;
-            // Every Generic and LanlaVan constant is built on Mask.Error, so if any of the severity
-            // or custom bits are set, all three are forced on before the lookup. For example,
-            // 0x80022001 becomes 0xE0022001 and matches LanlaVan.InvalidParamNumber. With none of
-            // those bits set, the code keeps only facility and code bits, so 0 matches Success.OK.
-            if ((errCode & (uint)Result.Mask.Error) != 0)
+            // Every Generic and LanlaVan constant is built on Mask.Error, so if any severity bit is
+            // set, both severity bits and the custom bit are forced on before the lookup. For
+            // example, 0x80022001 becomes 0xE0022001 and matches LanlaVan.InvalidParamNumber. With
+            // no severity bit set, the custom bit alone is kept, so 0x20000001 matches
+            // Success.Pending and 0 matches Success.OK.
+            if ((errCode & (uint)Result.Bits.Severity) != 0)
                 code |= (uint)Result.Mask.Error;
 
             // Carry custom flag through to re-form original error code.

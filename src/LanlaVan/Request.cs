@@ -136,10 +136,10 @@ namespace LanlaVan
         public uint GetProgress()
         {
             uint progress;
-            uint rc = API.LanlaVanRequestGetCompletionCode(HRequest, out progress);
+            uint rc = API.LanlaVanRequestGetProgressStatus(HRequest, out progress);
 
             if (Result.Failed(rc))
-                throw new LanlaVanException((uint)rc, string.Format("API.LanlaVanRequestGetCompletionCode() Result.Failed"));
+                throw new LanlaVanException((uint)rc, string.Format("API.LanlaVanRequestGetProgressStatus() Result.Failed"));
 
             return progress;
         }
