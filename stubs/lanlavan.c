@@ -1516,6 +1516,8 @@ static u32 param_io_one(Drive *d, Param *p, int write)
         return L_NOTANARRAY;
     if (p->index >= def->elements)
         return L_INDEXCORRUPTED;
+    if (write && def->readOnly)
+        return L_CANNOTBECHANGED;
     if (ht != def->type && !(int_width(def->type) && (ht == T_BYTE || ht == T_WORD || ht == T_DWORD)))
         return L_WRONGDATATYPE;
     stored = &d->values[p->number - 1][p->index];
@@ -1524,8 +1526,6 @@ static u32 param_io_one(Drive *d, Param *p, int write)
         value_copy(&p->v, stored);
         return OK;
     }
-    if (def->readOnly)
-        return L_CANNOTBECHANGED;
     if (int_width(def->type))
     {
         int64_t x = is_signed(def->type) ? (int64_t)(int32_t)p->v.u : (int64_t)p->v.u;
