@@ -464,12 +464,10 @@ static u32 done(u32 rc)
 
 static u32 subscribe(Sub **list, NotifyFn fn, void *ctx)
 {
-    Sub *s = malloc(sizeof *s);
+    Sub *s;
     if (!fn)
-    {
-        free(s);
         return E_BADPARAM;
-    }
+    s = malloc(sizeof *s);
     *s = (Sub){ fn, ctx, *list };
     *list = s;
     return OK;

@@ -20,10 +20,7 @@ namespace LanlaVan
         void OnLanlaVanSuccess(string message);
         void OnLanlaVanSuccess();
     }
-}
 
-namespace LanlaVan
-{
     /// <summary>
     /// Carries the result code and the message that the IDDCommResultEmitter On... methods take.
     /// </summary>
