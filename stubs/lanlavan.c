@@ -917,8 +917,7 @@ API u32 LanlaVanBusGetConfiguration(void *hBus, wch *config, u32 size)
 
 API u32 LanlaVanBusGetTransferableConfiguration(void *hBus, wch *config, u32 size)
 {
-    ENTER();
-    return done(config_call(hBus, 0, C_GET, NULL, NULL, config, size));
+    return LanlaVanBusGetConfiguration(hBus, config, size); /* the whole string transfers */
 }
 
 API u32 LanlaVanBusResetConfiguration(void *hBus)
