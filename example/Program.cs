@@ -70,8 +70,8 @@ namespace LanlaVan.Example
                 Console.WriteLine("Parameter 2 name: " + name);
 
                 Check(API.LanlaVanParamInfoRelease(hParamInfo));
-                Check(API.LanlaVanParamRelease(written.HParam));
-                Check(API.LanlaVanParamRelease(read.HParam));
+                GC.KeepAlive(written); // each Param releases its own handle when it is collected
+                GC.KeepAlive(read);
                 Check(API.LanlaVanNodeClose(hNode));
                 Check(API.LanlaVanBusClose(hBus));
                 Check(API.LanlaVanBusReleaseHandle(hBus));

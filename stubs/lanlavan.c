@@ -1958,7 +1958,7 @@ API u32 LanlaVanBusPassthroughWriteAsync(void *hBus, int priority, uint8_t *buff
 }
 
 /* ---------------------------------------------------------------- files on the drive */
-typedef struct { void *hNode; char *driveFilePath, *localFilePath; } ArgsFileIO;
+typedef struct { void *hNode; wch *driveFilePath, *localFilePath; } ArgsFileIO;
 
 /* Copies a file of LANLAVAN_DRIVE_DIR to a local path, at most fileSize bytes where fileSize > 0,
    under a request that sends the notifications flags ask for. */
@@ -2013,11 +2013,14 @@ static u32 read_file(void *hNode, const wch *driveFilePath, const wch *localFile
         return done(rc);
     drive = w2u(driveFilePath);
     local = w2u(localFilePath);
-    Req *r = req_new(R_FILEREAD, n->bus, context, sizeof(ArgsFileIO) + strlen(drive) + strlen(local) + 2);
-    ArgsFileIO *args = r->args;
+    u32 driveLen = u2w(drive, NULL) + 1, localLen = u2w(local, NULL) + 1;
+    Req *r = req_new(R_FILEREAD, n->bus, context, sizeof(ArgsFileIO) + (driveLen + localLen) * sizeof(wch));
+    ArgsFileIO *args = r->args; /* zeroed, so the UTF-16 paths end in their terminators */
     args->hNode = hNode;
-    args->driveFilePath = strcpy((char *)(args + 1), drive);
-    args->localFilePath = strcpy(args->driveFilePath + strlen(drive) + 1, local);
+    args->driveFilePath = (wch *)(args + 1);
+    args->localFilePath = args->driveFilePath + driveLen;
+    u2w(drive, args->driveFilePath);
+    u2w(local, args->localFilePath);
     rc = copy_drive_file(r, drive, local, fileSize, flags);
     free(drive);
     free(local);

@@ -35,11 +35,11 @@ namespace LanlaVan
         [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanGetVersionInfo(out VersionInfo versionInfo);
         [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanGetCopyrightInfo(StringBuilder copyright, uint size);
         /// <summary>
-        /// Context is marshalled with AsAny, so its layout is chosen at call time from the object
-        /// passed.
+        /// Context is passed on as it is, so unsubscribing with the same pointer finds the
+        /// subscription.
         /// </summary>
-        [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanSubscribeNotification(LanlaVanNotificationFn notifyFunction, [MarshalAs(UnmanagedType.AsAny)]  object context);
-        [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanUnsubscribeNotification(LanlaVanNotificationFn notifyFunction, [MarshalAs(UnmanagedType.AsAny)]  object context);
+        [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanSubscribeNotification(LanlaVanNotificationFn notifyFunction, IntPtr context);
+        [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanUnsubscribeNotification(LanlaVanNotificationFn notifyFunction, IntPtr context);
         [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanEnumerateBuses(uint index, StringBuilder busId, uint size);
         [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanGetBusCount(ref uint busCount);
         [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanRefreshPluginList();
@@ -55,7 +55,11 @@ namespace LanlaVan
         [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanBusGetNodeCount(IntPtr hBus, out uint nodeCount);
         [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanBusGetNodeListSize(IntPtr hBus, out uint numNodes);
         [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanBusCheckNodeConnectionWait(IntPtr hBus, RequestPriority priority, ref NodeAddress nodeAddress, out bool isConnected, uint timeoutMs);
-        [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanBusCheckNodeConnectionAsync(IntPtr hBus, RequestPriority priority, ref NodeAddress nodeAddress, out bool isConnected, out IntPtr hRequest, [MarshalAs(UnmanagedType.AsAny)]  object requestContext);
+        /// <summary>
+        /// The request writes isConnected when it completes, after the call may have returned, so
+        /// it must point at memory that lives until then.
+        /// </summary>
+        [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanBusCheckNodeConnectionAsync(IntPtr hBus, RequestPriority priority, ref NodeAddress nodeAddress, IntPtr isConnected, out IntPtr hRequest, IntPtr requestContext);
         [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanBusGetDescription(IntPtr hBus, out BusPluginDesc busPluginDesc, StringBuilder busId, uint sizeInChars);
         [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanBusSetConfiguration(IntPtr hBus, string configString);
         [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanBusGetConfiguration(IntPtr hBus, StringBuilder configString, uint size);
@@ -69,9 +73,13 @@ namespace LanlaVan
         [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanBusPassthroughEnter(IntPtr hBus);
         [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanBusPassthroughLeave(IntPtr hBus);
         [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanBusPassthroughReadWait(IntPtr hBus, RequestPriority priority, byte[] buffer, uint size, out uint bytesRead, uint timeoutMs);
-        [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanBusPassthroughReadAsync(IntPtr hBus, RequestPriority priority, byte[] buffer, uint size, out uint bytesRead, uint timeoutMs, out IntPtr hRequest, [MarshalAs(UnmanagedType.AsAny)] object requestContext);
+        /// <summary>
+        /// The buffer and the byte count of the async forms are used until the request completes,
+        /// after the call may have returned, so they must point at memory that lives until then.
+        /// </summary>
+        [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanBusPassthroughReadAsync(IntPtr hBus, RequestPriority priority, IntPtr buffer, uint size, IntPtr bytesRead, uint timeoutMs, out IntPtr hRequest, IntPtr requestContext);
         [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanBusPassthroughWriteWait(IntPtr hBus, RequestPriority priority, byte[] buffer, uint size, out uint bytesWritten, uint timeoutMs);
-        [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanBusPassthroughWriteAsync(IntPtr hBus, RequestPriority priority, byte[] buffer, uint size, out uint bytesWritten, uint timeoutMs, out IntPtr hRequest, [MarshalAs(UnmanagedType.AsAny)] object requestContext);
+        [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanBusPassthroughWriteAsync(IntPtr hBus, RequestPriority priority, IntPtr buffer, uint size, IntPtr bytesWritten, uint timeoutMs, out IntPtr hRequest, IntPtr requestContext);
         /// <summary>
         /// The delegate passed here must stay referenced by the caller for as long as the
         /// subscription lives, or the garbage collector can collect it while native code still
@@ -84,9 +92,9 @@ namespace LanlaVan
         [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanNodeClose(IntPtr hNode);
         [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanNodeGetPCDWord(IntPtr hNode, uint pcdIndex, out uint PCDWord, out uint age);
         [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanNodeRefreshPCDWait(IntPtr hNode, RequestPriority priority, uint timeoutMs);
-        [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanNodeRefreshPCDAsync(IntPtr hNode, RequestPriority priority, out IntPtr hRequest, [MarshalAs(UnmanagedType.AsAny)] object requestContext);
+        [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanNodeRefreshPCDAsync(IntPtr hNode, RequestPriority priority, out IntPtr hRequest, IntPtr requestContext);
         [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanNodeWriteControlWordWait(IntPtr hNode, uint pcdIndex, RequestPriority priority, uint controlWord, uint timeoutMs);
-        [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanNodeWriteControlWordAsync(IntPtr hNode, uint pcdIndex, RequestPriority priority, uint controlWord, out IntPtr hRequest, [MarshalAs(UnmanagedType.AsAny)] object requestContext);
+        [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanNodeWriteControlWordAsync(IntPtr hNode, uint pcdIndex, RequestPriority priority, uint controlWord, out IntPtr hRequest, IntPtr requestContext);
         /// <summary>
         /// hParam is passed by ref so the native side sees the address of the first handle; with
         /// paramCount above 1 the handles must sit contiguously in memory after it.
@@ -101,9 +109,9 @@ namespace LanlaVan
         /// referenced one.
         /// </summary>
         [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanNodeWriteParamWait(IntPtr hNode, RequestPriority priority, ref IntPtr hParam, uint paramCount, uint timeoutMs);
-        [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanNodeWriteParamAsync(IntPtr hNode, RequestPriority priority, ref IntPtr hParam, uint paramCount, out IntPtr hRequest, [MarshalAs(UnmanagedType.AsAny)] object requestContext);
+        [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanNodeWriteParamAsync(IntPtr hNode, RequestPriority priority, ref IntPtr hParam, uint paramCount, out IntPtr hRequest, IntPtr requestContext);
         [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanNodeReadFileWaitW(IntPtr hNode, RequestPriority priority, string driveFilePath, string localFilePath, uint fileSize, uint timeoutMs, NotificationFlags notificationFlags);
-        [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanNodeReadFileAsyncW(IntPtr hNode, RequestPriority priority, string driveFilePath, string localFilePath, uint fileSize, out IntPtr hRequest, [MarshalAs(UnmanagedType.AsAny)] object requestContext, NotificationFlags notificationFlags);
+        [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanNodeReadFileAsyncW(IntPtr hNode, RequestPriority priority, string driveFilePath, string localFilePath, uint fileSize, out IntPtr hRequest, IntPtr requestContext, NotificationFlags notificationFlags);
         [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanNodeSetConfigurationW(IntPtr hNode, string configString);
         [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanNodeGetConfigurationW(IntPtr hNode, StringBuilder configString, uint size);
         [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)] public static extern uint LanlaVanNodeResetConfiguration(IntPtr hNode);
@@ -204,7 +212,7 @@ namespace LanlaVan
         /// indexOfSignaledRequest tells which one completed.
         /// </summary>
         [DllImport("LANLAVAN.DLL", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]public static extern uint LanlaVanRequestWaitMultiple(
-            [MarshalAs(UnmanagedType.LPArray, SizeParamIndex=1)]
+            [MarshalAs(UnmanagedType.SysInt)]
             IntPtr hRequestList, uint requestCount, uint timeoutMs, out uint indexOfSignaledRequest);
 
         /** API DELEGATE FUNCTION DECLARATIONS AS LITTLE DLL WRAPPERS */
@@ -489,10 +497,16 @@ namespace LanlaVan
                 case Param.Type.TimeDiffWithoutDate:
                 case Param.Type.TimeDiffWithDate:
                     {
+                        // The with-date type adds a day count to the milliseconds of the day; the
+                        // value is given as milliseconds in all.
                         uint value1 = new uint();
-                        Result = API.LanlaVanParamGetValueTimeDiff(hParam, out value1);
+                        ushort days = 0;
+                        if (ptype == Param.Type.TimeDiffWithDate)
+                            Result = API.LanlaVanParamGetValueTimeDiff(hParam, out value1, out days);
+                        else
+                            Result = API.LanlaVanParamGetValueTimeDiff(hParam, out value1);
                         if (Result == 0)
-                            value = value1.ToString();
+                            value = (days * 86400000UL + value1).ToString();
                         break;
                     }
 
@@ -724,7 +738,7 @@ namespace LanlaVan
                 public uint pcdValue;
             };
 
-            [StructLayout(LayoutKind.Sequential)]
+            [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
             public class FileIO
             {
                 public IntPtr hNode;

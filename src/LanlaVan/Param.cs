@@ -193,6 +193,9 @@ namespace LanlaVan
             protected set { m_hParam = value; }
         }
 
+        //! Whether this instance allocated the handle, and so releases it when it is collected.
+        bool m_ownsHandle = false;
+
         /// <summary>
         /// Always allocates the handle as a DWord parameter, whatever value overload is used later.
         /// </summary>
@@ -206,10 +209,13 @@ namespace LanlaVan
                 throw new LanlaVanException((uint)rc, "LanlaVanParamAllocate failed");
 
             HParam = hNewParam;
+            m_ownsHandle = true;
         }
 
         ~Param()
         {
+            if (m_ownsHandle)
+                API.LanlaVanParamRelease(HParam);
         }
 
         /// <summary>

@@ -72,11 +72,13 @@ namespace LanlaVan.Tests
 
             var node = new API.NodeAddress { address = "2" };
             bool connected;
+            IntPtr isConnected = Marshal.AllocHGlobal(4);
             Assert.Equal(0u, API.LanlaVanBusCheckNodeConnectionWait(hBus, API.RequestPriority.PriorityDefault, ref node, out connected, 1000));
             Assert.True(connected);
             node.address = "7";
-            Assert.Equal(Result.Success.Pending, API.LanlaVanBusCheckNodeConnectionAsync(hBus, API.RequestPriority.PriorityDefault, ref node, out connected, out hRequest, null));
-            Assert.False(connected);
+            Assert.Equal(Result.Success.Pending, API.LanlaVanBusCheckNodeConnectionAsync(hBus, API.RequestPriority.PriorityDefault, ref node, isConnected, out hRequest, IntPtr.Zero));
+            Assert.Equal(0, Marshal.ReadInt32(isConnected));
+            Marshal.FreeHGlobal(isConnected);
             API.RequestArgs.NodeConnected answer;
             Assert.Equal(0u, API.LanlaVanRequestGetArgs(hRequest, out answer));
             Assert.Equal("7", answer.nodeAddress.address);
@@ -168,7 +170,7 @@ namespace LanlaVan.Tests
         public void Notifications()
         {
             IntPtr hBus = OpenBus();
-            Assert.Equal(0u, API.LanlaVanSubscribeNotification(Notify, null));
+            Assert.Equal(0u, API.LanlaVanSubscribeNotification(Notify, new IntPtr(3)));
             Assert.Equal(0u, API.LanlaVanBusSubscribeNotification(hBus, Notify, new IntPtr(7)));
 
             Assert.Equal(0u, API.LanlaVanRefreshPluginList());
@@ -183,11 +185,11 @@ namespace LanlaVan.Tests
             Assert.All(Notes, note => Assert.Equal(Tuple.Create(API.NotificationCode.RequestComplete, hRequest, new IntPtr(5)), note));
             Notes.Clear();
 
-            Assert.Equal(0u, API.LanlaVanUnsubscribeNotification(Notify, null));
+            Assert.Equal(0u, API.LanlaVanUnsubscribeNotification(Notify, new IntPtr(3)));
             Assert.Equal(0u, API.LanlaVanBusUnsubscribeNotification(hBus, Notify, new IntPtr(7)));
             API.LanlaVanBusRefreshNodeListAsync(hBus, API.RequestPriority.PriorityDefault, out hRequest, IntPtr.Zero);
             Assert.Empty(Notes);
-            Assert.Equal(Result.Generic.NotFound, API.LanlaVanUnsubscribeNotification(Notify, null));
+            Assert.Equal(Result.Generic.NotFound, API.LanlaVanUnsubscribeNotification(Notify, new IntPtr(3)));
             Assert.Equal(Result.Generic.NotFound, API.LanlaVanBusUnsubscribeNotification(hBus, Notify, new IntPtr(7)));
         }
     }

@@ -17,6 +17,7 @@ namespace LanlaVan.Tests
         /// </summary>
         protected readonly List<Tuple<API.NotificationCode, IntPtr, IntPtr>> Notes = new List<Tuple<API.NotificationCode, IntPtr, IntPtr>>();
         protected readonly API.LanlaVanNotificationFn Notify;
+        readonly List<Param> kept = new List<Param>();
 
         protected NativeTest()
         {
@@ -49,6 +50,15 @@ namespace LanlaVan.Tests
             Assert.Equal(0u, API.LanlaVanBusRefreshNodeListWait(hBus, API.RequestPriority.PriorityDefault, 1000));
             Assert.Equal(0u, API.LanlaVanNodeOpen(hBus, address, out hNode));
             return hNode;
+        }
+
+        /// <summary>
+        /// The handle of a Param that the test keeps, so that its finalizer leaves the handle be.
+        /// </summary>
+        protected IntPtr Keep(Param param)
+        {
+            kept.Add(param);
+            return param.HParam;
         }
 
         protected static IntPtr NewParam(Param.Type type, uint number = 0, uint index = 0)

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Text;
 using LanlaVan;
 using RENLAVO;
@@ -78,7 +79,7 @@ namespace LanlaVan.Tests
             Assert.Equal("0x1 0xa 0xff ", Text(h));
             h = NewParam(Param.Type.TimeDiffWithDate);
             API.LanlaVanParamSetValueTimeDiff(h, 86400, 3);
-            Assert.Equal("86400", Text(h));
+            Assert.Equal("259286400", Text(h));
 
             h = NewParam(Param.Type.TimeOfDayWithDate);
             var dateTime = new DateTimeStruct();
@@ -96,6 +97,16 @@ namespace LanlaVan.Tests
             Assert.Equal(0xE0000006, API.LanlaVanParamGetValue(h, out value));
             Assert.Equal("", value);
             Assert.Equal(Result.Generic.BadParameter, API.LanlaVanParamGetValue(IntPtr.Zero, out value));
+        }
+
+        /// <summary>
+        /// Makes a Param that wraps the given handle and one that allocates its own, and drops both.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static IntPtr Dropped(IntPtr wrapped)
+        {
+            new Param(wrapped);
+            return new Param(2, 0).HParam;
         }
 
         [Fact]
@@ -125,6 +136,14 @@ namespace LanlaVan.Tests
             API.LanlaVanParamGetId(empty.HParam, out number, out index);
             Assert.Equal(0u, number);
 
+            IntPtr wrapped = NewParam(Param.Type.Word);
+            IntPtr owned = Dropped(wrapped);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            uint type;
+            Assert.Equal(Result.Generic.BadParameter, API.LanlaVanParamGetType(owned, out type));
+            Assert.Equal(0u, API.LanlaVanParamGetType(wrapped, out type));
+
             API.LanlaVanTerminate();
             e = Assert.Throws<LanlaVanException>(() => new Param(2, 0));
             Assert.Equal(Result.Generic.InvalidState, e.ErrCode);
@@ -136,12 +155,12 @@ namespace LanlaVan.Tests
             IntPtr hBus;
             IntPtr hNode = OpenNode(out hBus);
             var speed = new Param(2, 0, 1200);
-            IntPtr h = speed.HParam;
+            IntPtr h = Keep(speed);
             Assert.Equal(0u, API.LanlaVanNodeWriteParamWait(hNode, API.RequestPriority.PriorityDefault, ref h, 1, 1000));
             Assert.Equal(0u, API.LanlaVanNodeClose(hNode));
             Assert.Equal(0u, API.LanlaVanNodeOpen(hBus, "1", out hNode));
 
-            var read = new IntPtr[] { new Param(2, 0).HParam, NewParam(Param.Type.Float, 4), NewParam(Param.Type.DWord, 1) };
+            var read = new IntPtr[] { Keep(new Param(2, 0)), NewParam(Param.Type.Float, 4), NewParam(Param.Type.DWord, 1) };
             Assert.Equal(Result.LanlaVan.WrongDataType, API.LanlaVanNodeReadParamWait(hNode, API.RequestPriority.PriorityDefault, ref read[0], 3, 1000));
             Assert.Equal("1200", Text(read[0]));
             Assert.Equal(50.0f.ToString(), Text(read[1]));
@@ -160,9 +179,9 @@ namespace LanlaVan.Tests
             Assert.Equal(0u, request.GetCompletionCode());
 
             speed.SetValue(1501u);
-            Assert.Equal(Result.Success.Pending, API.LanlaVanNodeWriteParamAsync(hNode, API.RequestPriority.PriorityDefault, ref h, 1, out hRequest, null));
+            Assert.Equal(Result.Success.Pending, API.LanlaVanNodeWriteParamAsync(hNode, API.RequestPriority.PriorityDefault, ref h, 1, out hRequest, IntPtr.Zero));
             Assert.Equal(Result.LanlaVan.OutOfBounds, new Request(hRequest).GetCompletionCode());
-            Assert.Equal(Result.Generic.BadParameter, API.LanlaVanNodeWriteParamAsync(IntPtr.Zero, API.RequestPriority.PriorityDefault, ref h, 1, out hRequest, null));
+            Assert.Equal(Result.Generic.BadParameter, API.LanlaVanNodeWriteParamAsync(IntPtr.Zero, API.RequestPriority.PriorityDefault, ref h, 1, out hRequest, IntPtr.Zero));
             API.LanlaVanBusClose(hBus);
             Assert.Equal(Result.Generic.InvalidState, API.LanlaVanNodeReadParamWait(hNode, API.RequestPriority.PriorityDefault, ref h, 1, 1000));
         }
@@ -176,15 +195,15 @@ namespace LanlaVan.Tests
             API.LanlaVanParamSetValueByte(preset, 100);
             var handles = new IntPtr[]
             {
-                new Param(99, 0, 1).HParam,
-                new Param(2, 1, 1).HParam,
-                new Param(5, 4, 1).HParam,
-                new Param(1, 0, 1).HParam,
-                new Param(2, 0, 1501).HParam,
-                new Param(3, 0, unchecked((uint)-1001)).HParam,
+                Keep(new Param(99, 0, 1)),
+                Keep(new Param(2, 1, 1)),
+                Keep(new Param(5, 4, 1)),
+                Keep(new Param(1, 0, 1)),
+                Keep(new Param(2, 0, 1501)),
+                Keep(new Param(3, 0, unchecked((uint)-1001))),
                 NewParam(Param.Type.Float, 2),
                 preset,
-                new Param(3, 0, unchecked((uint)-1000)).HParam,
+                Keep(new Param(3, 0, unchecked((uint)-1000))),
             };
             var expected = new[]
             {

@@ -16,8 +16,8 @@ namespace LanlaVan.Tests
             IntPtr hBus;
             IntPtr hNode = OpenNode(out hBus);
             IntPtr hFirst, hSecond;
-            Assert.Equal(Result.Success.Pending, API.LanlaVanNodeRefreshPCDAsync(hNode, Prio, out hFirst, null));
-            Assert.Equal(Result.Success.Pending, API.LanlaVanNodeWriteControlWordAsync(hNode, 0, Prio, 1, out hSecond, null));
+            Assert.Equal(Result.Success.Pending, API.LanlaVanNodeRefreshPCDAsync(hNode, Prio, out hFirst, IntPtr.Zero));
+            Assert.Equal(Result.Success.Pending, API.LanlaVanNodeWriteControlWordAsync(hNode, 0, Prio, 1, out hSecond, IntPtr.Zero));
             var request = new Request(hSecond);
             Assert.False(request.IsPending());
             Assert.Equal(Request.Status.Completed, request.GetStatus());
@@ -63,11 +63,11 @@ namespace LanlaVan.Tests
             Assert.Equal(Result.Generic.BadParameter, API.LanlaVanNodeWriteControlWordWait(hNode, 4, Prio, 1, 1000));
 
             IntPtr hRequest;
-            API.LanlaVanNodeWriteControlWordAsync(hNode, 3, Prio, 0x0BEE, out hRequest, null);
+            API.LanlaVanNodeWriteControlWordAsync(hNode, 3, Prio, 0x0BEE, out hRequest, IntPtr.Zero);
             API.RequestArgs.PCDWrite write;
             Assert.Equal(0u, API.LanlaVanRequestGetArgs(hRequest, out write));
             Assert.Equal(Tuple.Create(hNode, 3u, 0x0BEEu), Tuple.Create(write.hNode, write.pcdIndex, write.pcdValue));
-            API.LanlaVanNodeRefreshPCDAsync(hNode, Prio, out hRequest, null);
+            API.LanlaVanNodeRefreshPCDAsync(hNode, Prio, out hRequest, IntPtr.Zero);
             API.RequestArgs.PCDRefresh refresh;
             Assert.Equal(0u, API.LanlaVanRequestGetArgs(hRequest, out refresh));
             Assert.Equal(hNode, refresh.hNode);
@@ -91,16 +91,17 @@ namespace LanlaVan.Tests
             Assert.Equal(3u, count);
             Assert.Equal(0u, API.LanlaVanBusPassthroughReadWait(hBus, Prio, buffer, 2, out count, 1000));
             Assert.Equal(new byte[] { 1, 2, 0, 0 }, buffer);
-            IntPtr hRequest;
-            Assert.Equal(Result.Success.Pending, API.LanlaVanBusPassthroughReadAsync(hBus, Prio, buffer, 4, out count, 1000, out hRequest, null));
-            Assert.Equal(1u, count);
+            IntPtr hRequest, native = Marshal.AllocHGlobal(8);
+            Assert.Equal(Result.Success.Pending, API.LanlaVanBusPassthroughReadAsync(hBus, Prio, native, 4, native + 4, 1000, out hRequest, IntPtr.Zero));
+            Assert.Equal(1, Marshal.ReadInt32(native + 4));
             API.RequestArgs.Passthrough args;
             Assert.Equal(0u, API.LanlaVanRequestGetArgs(hRequest, out args));
             Assert.Equal(3, Marshal.ReadByte(args.pRxTxBuffer));
             Assert.Equal(4u, args.size);
             Assert.Equal(1, Marshal.ReadInt32(args.pNumBytes));
 
-            Assert.Equal(Result.Success.Pending, API.LanlaVanBusPassthroughWriteAsync(hBus, Prio, new byte[] { 7, 8 }, 2, out count, 1000, out hRequest, null));
+            Assert.Equal(Result.Success.Pending, API.LanlaVanBusPassthroughWriteAsync(hBus, Prio, native, 2, native + 4, 1000, out hRequest, IntPtr.Zero));
+            Marshal.FreeHGlobal(native);
             Assert.Equal(0u, API.LanlaVanBusPassthroughFlush(hBus, API.PassthroughFlushFlags.FlushIn | API.PassthroughFlushFlags.FlushOut));
             Assert.Equal(0u, API.LanlaVanBusPassthroughReadWait(hBus, Prio, buffer, 4, out count, 1000));
             Assert.Equal(0u, count);
@@ -119,7 +120,7 @@ namespace LanlaVan.Tests
             string local = Path.Combine(dir, "copy.bin");
             IntPtr hBus;
             IntPtr hNode = OpenNode(out hBus);
-            API.LanlaVanSubscribeNotification(Notify, null);
+            API.LanlaVanSubscribeNotification(Notify, IntPtr.Zero);
 
             Assert.Equal(0u, API.LanlaVanNodeReadFileWaitW(hNode, Prio, "trace.bin", local, 0, 1000, API.NotificationFlags.NoNotify));
             Assert.Equal(content, File.ReadAllBytes(local));
@@ -132,7 +133,7 @@ namespace LanlaVan.Tests
 
             Notes.Clear();
             IntPtr hRequest;
-            Assert.Equal(Result.Success.Pending, API.LanlaVanNodeReadFileAsyncW(hNode, Prio, "trace.bin", local, 0, out hRequest, null, API.NotificationFlags.PartialNotify | API.NotificationFlags.CompletionNotify));
+            Assert.Equal(Result.Success.Pending, API.LanlaVanNodeReadFileAsyncW(hNode, Prio, "trace.bin", local, 0, out hRequest, IntPtr.Zero, API.NotificationFlags.PartialNotify | API.NotificationFlags.CompletionNotify));
             Assert.Equal(4, Notes.Count);
             Assert.Equal(API.NotificationCode.RequestProgress, Notes[0].Item1);
             Assert.Equal(Tuple.Create(API.NotificationCode.RequestComplete, hRequest, IntPtr.Zero), Notes[3]);
