@@ -249,7 +249,7 @@ namespace LanlaVan
         {
             // Only the plugin description is wanted here, so the bus id buffer is null with size
             // 0.
-            return API.LanlaVanBusGetDescription(hBus, out busPluginDesc, (System.Text.StringBuilder) null, 0);
+            return API.LanlaVanBusGetDescription(hBus, out busPluginDesc, null, 0);
         }
 
         public static uint LanlaVanBusGetConfiguration(IntPtr hBus, System.Text.StringBuilder configString)

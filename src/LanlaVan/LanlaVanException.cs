@@ -84,108 +84,108 @@ namespace LanlaVan
             // facility falls through to the default text.
             switch (code)
             {
-                case (uint)Result.Success.OK:
+                case Result.Success.OK:
                     errString += "The requested operation has terminated successfully";
                     break;
-                case (uint)Result.Success.Pending:
+                case Result.Success.Pending:
                     errString += "The requested operation has been queued for later/asynchronous execution";
                     break;
 
-                case (uint)Result.Generic.Unknown:
+                case Result.Generic.Unknown:
                     errString += "Unknown or unspecified error";
                     break;
-                case (uint)Result.Generic.BadParameter:
+                case Result.Generic.BadParameter:
                     errString += "Invalid argument was passed to a function";
                     break;
-                case (uint)Result.Generic.NotImplemented:
+                case Result.Generic.NotImplemented:
                     errString += "The requested functionality is not implemented";
                     break;
-                case (uint)Result.Generic.NoMemory:
+                case Result.Generic.NoMemory:
                     errString += "There is not enough memory available to carry out the requested operation";
                     break;
-                case (uint)Result.Generic.Overflow:
+                case Result.Generic.Overflow:
                     errString += "The data does not fit into the available/given buffer";
                     break;
-                case (uint)Result.Generic.OSAPIError:
+                case Result.Generic.OSAPIError:
                     errString += "An OS function returned an error";
                     break;
-                case (uint)Result.Generic.NotSupported:
+                case Result.Generic.NotSupported:
                     errString += "The requested functionality is not supported";
                     break;
-                case (uint)Result.Generic.AlreadyOpen:
+                case Result.Generic.AlreadyOpen:
                     errString += "The object is already open";
                     break;
-                case (uint)Result.Generic.Closed:
+                case Result.Generic.Closed:
                     errString += "The object is already closed";
                     break;
-                case (uint)Result.Generic.Busy:
+                case Result.Generic.Busy:
                     errString += "Busy - The operation cannot be executed";
                     break;
-                case (uint)Result.Generic.NoMoreItems:
+                case Result.Generic.NoMoreItems:
                     errString += "There are no more items of the requested type available";
                     break;
-                case (uint)Result.Generic.Timeout:
+                case Result.Generic.Timeout:
                     errString += "Timeout occurred";
                     break;
-                case (uint)Result.Generic.InvalidState:
+                case Result.Generic.InvalidState:
                     errString += "The accessed object is in an invalid state";
                     break;
-                case (uint)Result.Generic.NotFound:
+                case Result.Generic.NotFound:
                     errString += "The requested object was not found";
                     break;
-                case (uint)Result.Generic.Abort:
+                case Result.Generic.Abort:
                     errString += "The operation has aborted";
                     break;
-                case (uint)Result.Generic.DuplicateItem:
+                case Result.Generic.DuplicateItem:
                     errString += "The given object already exists";
                     break;
-                case (uint)Result.Generic.ItemInUse:
+                case Result.Generic.ItemInUse:
                     errString += "The object is currently in use";
                     break;
-                case (uint)Result.Generic.Cancelled:
+                case Result.Generic.Cancelled:
                     errString += "The operation has been cancelled by user";
                     break;
 
-                case (uint)Result.LanlaVan.Unknown:
+                case Result.LanlaVan.Unknown:
                     errString += "Unknown or unspecified communication error";
                     break;
-                case (uint)Result.LanlaVan.InvalidParamNumber:
+                case Result.LanlaVan.InvalidParamNumber:
                     errString += "Illegal parameter number";
                     break;
-                case (uint)Result.LanlaVan.ParamCannotBeChanged:
+                case Result.LanlaVan.ParamCannotBeChanged:
                     errString += "Parameter cannot be changed";
                     break;
-                case (uint)Result.LanlaVan.OutOfBounds:
+                case Result.LanlaVan.OutOfBounds:
                     errString += "Upper or lower limit exceeded";
                     break;
-                case (uint)Result.LanlaVan.ParamIndexCorrupted:
+                case Result.LanlaVan.ParamIndexCorrupted:
                     errString += "Parameter index corrupted";
                     break;
-                case (uint)Result.LanlaVan.ParamNotAnArray:
+                case Result.LanlaVan.ParamNotAnArray:
                     errString += "The parameter is not an array parameter";
                     break;
-                case (uint)Result.LanlaVan.WrongDataType:
+                case Result.LanlaVan.WrongDataType:
                     errString += "Wrong parameter type was specified";
                     break;
-                case (uint)Result.LanlaVan.DescriptionElementNotAvailable:
+                case Result.LanlaVan.DescriptionElementNotAvailable:
                     errString += "Description element not available";
                     break;
-                case (uint)Result.LanlaVan.TextNotAvailable:
+                case Result.LanlaVan.TextNotAvailable:
                     errString += "Text is not available";
                     break;
-                case (uint)Result.LanlaVan.NotWhileRunning:
+                case Result.LanlaVan.NotWhileRunning:
                     errString += "Action not allowed when the motor is running";
                     break;
-                case (uint)Result.LanlaVan.FileDoesNotExist:
+                case Result.LanlaVan.FileDoesNotExist:
                     errString += "The requested file does not exist on the drive";
                     break;
-                case (uint)Result.LanlaVan.HiddenParameter:
+                case Result.LanlaVan.HiddenParameter:
                     errString += "The parameter is hidden";
                     break;
-                case (uint)Result.LanlaVan.InvalidTelegram:
+                case Result.LanlaVan.InvalidTelegram:
                     errString += "Illegal telegram received";
                     break;
-                case (uint)Result.LanlaVan.InvalidResponseData:
+                case Result.LanlaVan.InvalidResponseData:
                     errString += "Valid telegram containing invalid data was received";
                     break;
 

@@ -206,7 +206,7 @@ namespace LanlaVan
             // On failure the exception leaves the handle unset, so no handle is left to release.
             uint rc = API.LanlaVanParamAllocate(Type.DWord, out hNewParam);
             if (Result.Failed(rc))
-                throw new LanlaVanException((uint)rc, "LanlaVanParamAllocate failed");
+                throw new LanlaVanException(rc, "LanlaVanParamAllocate failed");
 
             HParam = hNewParam;
             m_ownsHandle = true;
@@ -282,7 +282,7 @@ namespace LanlaVan
             // as an exception.
             uint rc = API.LanlaVanParamSetId(HParam, number, index);
             if (Result.Failed(rc))
-                throw new LanlaVanException((uint)rc, "LanlaVanParamSetId failed");
+                throw new LanlaVanException(rc, "LanlaVanParamSetId failed");
         }
 
         /// <summary>
@@ -298,7 +298,7 @@ namespace LanlaVan
             // The other overloads rely on the handle having a compatible type.
             uint rc = API.LanlaVanParamSetValueDWord(HParam, val);
             if (Result.Failed(rc))
-                throw new LanlaVanException((uint)rc, "LanlaVanParamSetValueDWord failed");
+                throw new LanlaVanException(rc, "LanlaVanParamSetValueDWord failed");
         }
 
         /// <summary>
@@ -311,7 +311,7 @@ namespace LanlaVan
         {
             uint rc = API.LanlaVanParamSetValueWord(HParam, val);
             if (Result.Failed(rc))
-                throw new LanlaVanException((uint)rc, "LanlaVanParamSetValueWord failed");
+                throw new LanlaVanException(rc, "LanlaVanParamSetValueWord failed");
         }
 
         /// <summary>
@@ -324,7 +324,7 @@ namespace LanlaVan
         {
             uint rc = API.LanlaVanParamSetValueFloat(HParam, val);
             if (Result.Failed(rc))
-                throw new LanlaVanException((uint)rc, "LanlaVanParamSetValueFloat failed");
+                throw new LanlaVanException(rc, "LanlaVanParamSetValueFloat failed");
         }
 
         /// <summary>
@@ -340,7 +340,7 @@ namespace LanlaVan
             // LanlaVanException.
             uint rc = API.LanlaVanParamSetValueBytes(HParam, val);
             if (Result.Failed(rc))
-                throw new LanlaVanException((uint)rc, "LanlaVanParamSetValueBytes failed");
+                throw new LanlaVanException(rc, "LanlaVanParamSetValueBytes failed");
         }
 
         /// <summary>
@@ -354,7 +354,7 @@ namespace LanlaVan
         {
             uint rc = API.LanlaVanParamSetValueText(HParam, val);
             if (Result.Failed(rc))
-                throw new LanlaVanException((uint)rc, "LanlaVanParamSetValueText failed");
+                throw new LanlaVanException(rc, "LanlaVanParamSetValueText failed");
         }
     }
 }

@@ -24,7 +24,7 @@ namespace LanlaVan
             // count independently of the caller's.
             uint rc = API.LanlaVanRequestAddRef(hRequest);
             if (Result.Failed(rc))
-                throw new LanlaVanException((uint)rc, string.Format("LanlaVanRequestAddRef failed - request handle = 0x{0:X}", hRequest));
+                throw new LanlaVanException(rc, string.Format("LanlaVanRequestAddRef failed - request handle = 0x{0:X}", hRequest));
             
             HRequest = hRequest;
         }
@@ -96,7 +96,7 @@ namespace LanlaVan
             uint rc = API.LanlaVanRequestGetPending(HRequest, out isPending);
             
             if (Result.Failed(rc))
-                throw new LanlaVanException((uint)rc, string.Format("API.LanlaVanRequestGetPending() Result.Failed"));
+                throw new LanlaVanException(rc, "API.LanlaVanRequestGetPending() Result.Failed");
             return isPending;
         }
 
@@ -106,7 +106,7 @@ namespace LanlaVan
             uint rc = API.LanlaVanRequestGetStatus(HRequest, out status);
 
             if (Result.Failed(rc))
-                throw new LanlaVanException((uint)rc, string.Format("API.LanlaVanRequestGetStatus() Result.Failed"));
+                throw new LanlaVanException(rc, "API.LanlaVanRequestGetStatus() Result.Failed");
 
             return status;
         }
@@ -117,7 +117,7 @@ namespace LanlaVan
             uint rc = API.LanlaVanRequestGetType(HRequest, out type);
 
             if (Result.Failed(rc))
-                throw new LanlaVanException((uint)rc, string.Format("API.LanlaVanRequestGetType() Result.Failed"));
+                throw new LanlaVanException(rc, "API.LanlaVanRequestGetType() Result.Failed");
 
             return type;
         }
@@ -128,7 +128,7 @@ namespace LanlaVan
             uint rc = API.LanlaVanRequestGetCompletionCode(HRequest, out completionCode);
 
             if (Result.Failed(rc))
-                throw new LanlaVanException((uint)rc, string.Format("API.LanlaVanRequestGetCompletionCode() Result.Failed"));
+                throw new LanlaVanException(rc, "API.LanlaVanRequestGetCompletionCode() Result.Failed");
 
             return completionCode;
         }
@@ -139,7 +139,7 @@ namespace LanlaVan
             uint rc = API.LanlaVanRequestGetProgressStatus(HRequest, out progress);
 
             if (Result.Failed(rc))
-                throw new LanlaVanException((uint)rc, string.Format("API.LanlaVanRequestGetProgressStatus() Result.Failed"));
+                throw new LanlaVanException(rc, "API.LanlaVanRequestGetProgressStatus() Result.Failed");
 
             return progress;
         }
