@@ -558,7 +558,7 @@ namespace LanlaVan
 
                 default:
                     // Result code returned for parameter types this formatter does not handle.
-                    Result = 0xE0000006;
+                    Result = LanlaVan.Result.Generic.NotSupported;
                     break;
             }
             return Result;

@@ -94,7 +94,7 @@ namespace LanlaVan.Tests
 
             h = NewParam(Param.Type.Invalid);
             string value;
-            Assert.Equal(0xE0000006, API.LanlaVanParamGetValue(h, out value));
+            Assert.Equal(Result.Generic.NotSupported, API.LanlaVanParamGetValue(h, out value));
             Assert.Equal("", value);
             Assert.Equal(Result.Generic.BadParameter, API.LanlaVanParamGetValue(IntPtr.Zero, out value));
         }
