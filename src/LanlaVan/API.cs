@@ -580,8 +580,8 @@ namespace LanlaVan
         /// </summary>
         public static uint LanlaVanRequestGetArgs<T>(IntPtr hRequest, out T paramInfo) where T : class
         {
-            IntPtr JunkArgs;
-            uint Result = API.LanlaVanRequestGetArgs(hRequest, out JunkArgs);
+            IntPtr requestArgs;
+            uint Result = API.LanlaVanRequestGetArgs(hRequest, out requestArgs);
             if (Result != 0)
             {
                 paramInfo = null;
@@ -589,7 +589,7 @@ namespace LanlaVan
             }
             // PtrToStructure allocates a fresh T, so the result stays valid after the request is
             // released.
-            paramInfo = (T)Marshal.PtrToStructure(JunkArgs, typeof(T));
+            paramInfo = (T)Marshal.PtrToStructure(requestArgs, typeof(T));
             return Result;
         }
 
