@@ -268,9 +268,9 @@ namespace LanlaVan
         /// </summary>
         public static uint LanlaVanNodeOpen(IntPtr hBus, string nodeAddress, out IntPtr hNode)
         {
-            API.NodeAddress NodeAddress;
-            NodeAddress.address = nodeAddress;
-            return API.LanlaVanNodeOpen(hBus, ref NodeAddress, out hNode);
+            API.NodeAddress nativeAddress;
+            nativeAddress.address = nodeAddress;
+            return API.LanlaVanNodeOpen(hBus, ref nativeAddress, out hNode);
         }
 
         public static uint LanlaVanParamInfoGetName(IntPtr hParamInfo, System.Text.StringBuilder name)
@@ -292,14 +292,14 @@ namespace LanlaVan
         public static uint LanlaVanParamSetValueTime(IntPtr hParam, ref Time valueTime)
         {
             /* Adjust the bits of hour */
-            Time TValue = valueTime;
+            Time shiftedTime = valueTime;
             // The native side keeps the hour shifted left by 4 bits, so the caller's plain hour is
             // shifted on a copy; e.g. hour 13 is sent as 208. The caller's struct is left
             // unchanged.
-            TValue.hour = (ushort)(TValue.hour << 4);
+            shiftedTime.hour = (ushort)(shiftedTime.hour << 4);
             // The date pointer is passed as zero so only the time part is written; this private
             // overload exists so callers need not supply a Date.
-            return API.LanlaVanParamSetValueTime(hParam, ref TValue, IntPtr.Zero);
+            return API.LanlaVanParamSetValueTime(hParam, ref shiftedTime, IntPtr.Zero);
         }
 
         public static uint LanlaVanParamGetValueTime(IntPtr hParam, out Time valueTime)
@@ -595,23 +595,23 @@ namespace LanlaVan
 
         public static uint LanlaVanRequestGetArgs(IntPtr hRequest, out RequestArgs.ParamIO paramIO)
         {
-            RequestArgs._ParamIO __ParamIO;
-            uint Result = API.LanlaVanRequestGetArgs(hRequest, out __ParamIO);
+            RequestArgs._ParamIO nativeParamIO;
+            uint Result = API.LanlaVanRequestGetArgs(hRequest, out nativeParamIO);
             if (Result != 0)
             {
                 paramIO = null;
                 return Result;
             }
             paramIO = new RequestArgs.ParamIO();
-            paramIO.hNode = __ParamIO.hNode;
+            paramIO.hNode = nativeParamIO.hNode;
             // The native list is a pointer to paramCount handles; each is read at offset i *
             // pointer size, so 3 handles on 64-bit sit at offsets 0, 8 and 16.
-            paramIO.hParamList = new IntPtr[__ParamIO.paramCount];
+            paramIO.hParamList = new IntPtr[nativeParamIO.paramCount];
 
             uint i;
-            for (i = 0; (i < __ParamIO.paramCount); ++i)
+            for (i = 0; (i < nativeParamIO.paramCount); ++i)
             {
-                paramIO.hParamList[i] = Marshal.ReadIntPtr(__ParamIO.phParamList, (int)i * IntPtr.Size);
+                paramIO.hParamList[i] = Marshal.ReadIntPtr(nativeParamIO.phParamList, (int)i * IntPtr.Size);
             }
 
             return Result;
@@ -619,18 +619,18 @@ namespace LanlaVan
 
         public static uint LanlaVanRequestGetArgs(IntPtr hRequest, out RequestArgs.NodeConnected nodeConnected)
         {
-            RequestArgs._NodeConnected __NodeConnected;
-            uint Result = API.LanlaVanRequestGetArgs(hRequest, out __NodeConnected);
+            RequestArgs._NodeConnected nativeNodeConnected;
+            uint Result = API.LanlaVanRequestGetArgs(hRequest, out nativeNodeConnected);
             if (Result != 0)
             {
                 nodeConnected = null;
                 return Result;
             }
             nodeConnected = new RequestArgs.NodeConnected();
-            nodeConnected.nodeAddress.address = __NodeConnected.nodeAddress.address;
+            nodeConnected.nodeAddress.address = nativeNodeConnected.nodeAddress.address;
 
             // The native flag is read as a 32-bit int where any nonzero value counts as connected.
-            if (Marshal.ReadInt32(__NodeConnected.pisConnected) == 0)
+            if (Marshal.ReadInt32(nativeNodeConnected.pisConnected) == 0)
                 nodeConnected.isConnected = false;
             else
                 nodeConnected.isConnected = true;
